@@ -1,5 +1,6 @@
 using Telmetra.Data;
 using Telmetra.Data.Api;
+using System;
 using System.Collections.Generic;
 
 namespace Telmetra.Recovery
@@ -34,6 +35,17 @@ namespace Telmetra.Recovery
         SelectRestoreTarget,
         RestoreSummay,
         ProgressPage,
+    }
+
+    /// <summary>
+    /// The SWP_ flags of user32's SetWindowPos that MainWindow passes.
+    /// </summary>
+    [Flags]
+    enum SetWindowPosFlags : uint
+    {
+        IgnoreResize = 0x0001,
+        IgnoreMove = 0x0002,
+        ShowWindow = 0x0040,
     }
 
     enum UICommand

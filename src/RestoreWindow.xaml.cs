@@ -46,7 +46,7 @@ namespace Telmetra.Recovery
 			IntPtr hwnd = new WindowInteropHelper(this).Handle;
 			// Removing WS_SYSMENU hides the title bar close button and system menu, so the window
 			// can only close from code.
-			WizardWindow.SetWindowLong(hwnd, (int)WizardWindow.GWL.GWL_STYLE, WizardWindow.GetWindowLong(hwnd, (int)WizardWindow.GWL.GWL_STYLE) & ~WizardWindow.WS_SYSMENU);
+			WizardWindow.SetWindowLong(hwnd, WizardWindow.GWL_STYLE, WizardWindow.GetWindowLong(hwnd, WizardWindow.GWL_STYLE) & ~WizardWindow.WS_SYSMENU);
 
 			// A negative result ends setup before any selection is read or the restore starts.
 			if (m_RestoreEngine.Initialize() < 0)

@@ -677,20 +677,19 @@ namespace Telmetra.Recovery
             int selectedDisk = 0;
             foreach (TreeViewModel d in AppConfig.SnapshotDisks)
             {
-                // Only disks whose IsChecked is exactly true are counted and listed here. A null
-                // (partly ticked) disk passes the Next check above, but it does not appear in this
-                // count or in the list below.
-                if (d.IsChecked.HasValue)
+                // Ticked and partly ticked (null) disks are counted and listed here, as the Next
+                // check above and RestoreWindow both take them.
+                if (d.IsChecked != false)
                 {
-                    if (d.IsChecked.Value) selectedDisk++;
+                    selectedDisk++;
                 }
             }
 
             List<string> lbItems = new List<string>();
             lbItems.Add(string.Format("Computer Name: {0}", AppConfig.SelectedMachine.MachineName));
             lbItems.Add(string.Format("Recovery Point: {0}", AppConfig.SelectedSnapshot.BackupName));
-            // This relies on ItemsSource being the List that was assigned in LoadSnapshotData.
-            var SnapshotDisks = (List<TreeViewModel>)this.treeSnapshotDisks.ItemsSource;
+            // The disks RestoreWindow passes to the engine, ticked or partly ticked, in tree order.
+            var SnapshotDisks = AppConfig.SnapshotDisks.Where(x => x.IsChecked != false).ToList();
 
 
             lbItems.Add("");        //space
@@ -699,9 +698,9 @@ namespace Telmetra.Recovery
             else                    lbItems.Add("Selected disks from recovery point:");
             foreach (TreeViewModel d in AppConfig.SnapshotDisks)
             {
-                if (d.IsChecked.HasValue)
+                if (d.IsChecked != false)
                 {
-                    if (d.IsChecked.Value) lbItems.Add(string.Format("{0}", d.Label));                    
+                    lbItems.Add(string.Format("{0}", d.Label));
                 }
             }
             lbItems.Add("");        //space
@@ -711,10 +710,11 @@ namespace Telmetra.Recovery
             UInt64 totalAvailable = 0;
             foreach (BasicDisk d in AppConfig.SystemDisks)
             {
-                // Each selected target disk is paired by position with the snapshot disk at index
-                // t. Targets beyond the number of snapshot disks are skipped and do not add to the
-                // available space. For example, with 2 snapshot disks and 3 ticked targets, only
-                // the first 2 targets are listed and summed.
+                // Each selected target disk is paired by position with the selected snapshot disk
+                // at index t, as the restore pairs them. Targets beyond the number of selected
+                // snapshot disks are skipped and do not add to the available space. For example,
+                // with 2 selected snapshot disks and 3 ticked targets, only the first 2 targets are
+                // listed and summed.
                 if (d.Selected && t < SnapshotDisks.Count)
                 {
                     lbItems.Add(string.Format("{0} {1} {2}", d.Model, d.DeviceBusType, d.FormatedSize));
