@@ -60,7 +60,13 @@ namespace Telmetra.Recovery
             {
                 foreach (var p in localByName)
                 {
-                    p.Kill();
+                    // One that exited meanwhile or cannot be ended does not stop the close.
+                    try
+                    {
+                        p.Kill();
+                    }
+                    catch (InvalidOperationException) { }
+                    catch (System.ComponentModel.Win32Exception) { }
                 }
             }
         }

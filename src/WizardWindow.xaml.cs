@@ -172,6 +172,9 @@ namespace Telmetra.Recovery
             ActivePage = WizardPage.SelectMachine;
             tabControl.SelectedIndex = 2;
             btnBack.IsEnabled = true;
+            // The computer stays selected, and picking the same row again raises no selection
+            // change, so Next is enabled here for the user to retry.
+            btnNext.IsEnabled = true;
         }
 
         private void BackToSnapshotList()
@@ -179,6 +182,7 @@ namespace Telmetra.Recovery
             ActivePage = WizardPage.SelectSnapshot;
             tabControl.SelectedIndex = 3;
             btnBack.IsEnabled = true;
+            btnNext.IsEnabled = true;
         }
 
         private void tabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -392,7 +396,8 @@ namespace Telmetra.Recovery
 
         private void dgSystemDisks_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-
+            // Ticking a target disk selects its row; ShowSummary checks the targets again on Next.
+            this.btnNext.IsEnabled = true;
         }
         
         #region Login Page Function
@@ -633,11 +638,17 @@ namespace Telmetra.Recovery
                 await this.m_RecoveryClient.GetSnapshotDb(AppConfig.SelectedMachine.ID_MAC, AppConfig.SelectedSnapshot.ID_BACKUP, savepath);
                 var db = new SnapshotDb();
                 db.Open(savepath);
-                this.SnapshotRecord = db.GetSnapshotRecord();
-                // The database is closed before the null check, so a missing record does not leave
-                // it open. That null is then turned into an exception and handled by the catch,
-                // which returns to the recovery point list.
-                db.Close();
+                // The database is closed before the null check, and also when reading it throws, so
+                // a missing record or a corrupt file does not leave it open. That null is then turned
+                // into an exception and handled by the catch, which returns to the recovery point list.
+                try
+                {
+                    this.SnapshotRecord = db.GetSnapshotRecord();
+                }
+                finally
+                {
+                    db.Close();
+                }
                 
 
                 if (this.SnapshotRecord == null)
