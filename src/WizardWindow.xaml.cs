@@ -78,7 +78,7 @@ namespace Telmetra.Recovery
                     if (!string.IsNullOrEmpty(AppConfig.Password)) this.txtPassword.Password = AppConfig.Password;
                     ActivePage = WizardPage.Login;
                     btnBack.IsEnabled = true;
-                    tabControl.SelectedIndex = 1;
+                    tabControl.SelectedIndex = (int)TabPages.Login;
                     // Focus is set at SystemIdle priority so it runs after the tab switch has been
                     // laid out and rendered. A control on a tab that is not yet visible cannot
                     // take keyboard focus.
@@ -110,7 +110,7 @@ namespace Telmetra.Recovery
                         }                        
                     }
                     ActivePage = WizardPage.SelectRestoreTarget;
-                    tabControl.SelectedIndex = 5;
+                    tabControl.SelectedIndex = (int)TabPages.SelectRestoreTarget;
                     break;
                 case WizardPage.SelectRestoreTarget:
                     ShowSummary();
@@ -126,31 +126,31 @@ namespace Telmetra.Recovery
             {
                 case WizardPage.Login:
                     ActivePage = WizardPage.Welcome;
-                    tabControl.SelectedIndex = 0;
+                    tabControl.SelectedIndex = (int)TabPages.Welcome;
                     btnBack.IsEnabled = false;
                     btnNext.IsEnabled = true;
                     break;
                 case WizardPage.SelectMachine:
                     ActivePage = WizardPage.Login;
-                    tabControl.SelectedIndex = 1;
+                    tabControl.SelectedIndex = (int)TabPages.Login;
                     btnBack.IsEnabled = true;
                     btnNext.IsEnabled = true;
                     break;
                 case WizardPage.SelectSnapshot:
                     ActivePage = WizardPage.SelectMachine;
-                    tabControl.SelectedIndex = 2;
+                    tabControl.SelectedIndex = (int)TabPages.SelectMachine;
                     btnBack.IsEnabled = true;
                     btnNext.IsEnabled = true;
                     break;
                 case WizardPage.SelectRestoreSource:
                     ActivePage = WizardPage.SelectSnapshot;
-                    tabControl.SelectedIndex = 3;
+                    tabControl.SelectedIndex = (int)TabPages.SelectSnapshot;
                     btnBack.IsEnabled = true;
                     btnNext.IsEnabled = true;
                     break;
                 case WizardPage.SelectRestoreTarget:
                     ActivePage = WizardPage.SelectRestoreSource;
-                    tabControl.SelectedIndex = 4;
+                    tabControl.SelectedIndex = (int)TabPages.SelectRestoreSource;
                     btnBack.IsEnabled = true;
                     btnNext.IsEnabled = true;
                     break;
@@ -164,13 +164,13 @@ namespace Telmetra.Recovery
             ActivePage = WizardPage.Login;
             btnBack.IsEnabled = true;
             btnNext.IsEnabled = true;
-            tabControl.SelectedIndex = 1;
+            tabControl.SelectedIndex = (int)TabPages.Login;
         }
 
         private void BackToMachineList()
         {
             ActivePage = WizardPage.SelectMachine;
-            tabControl.SelectedIndex = 2;
+            tabControl.SelectedIndex = (int)TabPages.SelectMachine;
             btnBack.IsEnabled = true;
             // The computer stays selected, and picking the same row again raises no selection
             // change, so Next is enabled here for the user to retry.
@@ -180,7 +180,7 @@ namespace Telmetra.Recovery
         private void BackToSnapshotList()
         {
             ActivePage = WizardPage.SelectSnapshot;
-            tabControl.SelectedIndex = 3;
+            tabControl.SelectedIndex = (int)TabPages.SelectSnapshot;
             btnBack.IsEnabled = true;
             btnNext.IsEnabled = true;
         }
@@ -280,7 +280,7 @@ namespace Telmetra.Recovery
 
             dgMachines.ItemsSource = UserMachines;
             ActivePage = WizardPage.SelectMachine;
-            tabControl.SelectedIndex = 2;
+            tabControl.SelectedIndex = (int)TabPages.SelectMachine;
             // Next stays disabled until a row is picked in dgMachines_SelectionChanged.
             btnNext.IsEnabled = false;
         }
@@ -302,7 +302,7 @@ namespace Telmetra.Recovery
             this.btnNext.IsEnabled = false;
 
             ActivePage = WizardPage.SelectSnapshot;
-            tabControl.SelectedIndex = 3;
+            tabControl.SelectedIndex = (int)TabPages.SelectSnapshot;
         }
 
         private void LoadSnapshotData()
@@ -338,7 +338,7 @@ namespace Telmetra.Recovery
             this.treeSnapshotDisks.ItemsSource = AppConfig.SnapshotDisks;
 
             ActivePage = WizardPage.SelectRestoreSource;
-            tabControl.SelectedIndex = 4;
+            tabControl.SelectedIndex = (int)TabPages.SelectRestoreSource;
 
             // If the box is already checked, it is unchecked first so that the next line raises
             // Checked again. That re-runs chkRestoreAll_Checked against the newly built disk list
@@ -457,9 +457,9 @@ namespace Telmetra.Recovery
                 lbMessage2.Text = "";
                 progProcess.Value = 0;
                 progProcess.IsIndeterminate = true;
-                // Tab 7 is the shared progress page, used for login, the recovery point list and
+                // The progress page is shared, used for login, the recovery point list and
                 // the snapshot download.
-                tabControl.SelectedIndex = 7;
+                tabControl.SelectedIndex = (int)TabPages.ProgressPage;
 
                 App app = (App)Application.Current;
 
@@ -546,7 +546,7 @@ namespace Telmetra.Recovery
             lbMessage2.Text = "";
             progProcess.Value = 0;
             progProcess.IsIndeterminate = true;
-            tabControl.SelectedIndex = 7;
+            tabControl.SelectedIndex = (int)TabPages.ProgressPage;
 
             try
             {
@@ -623,7 +623,7 @@ namespace Telmetra.Recovery
             lbMessage2.Text = "";
             progProcess.Value = 0;
             progProcess.IsIndeterminate = true;
-            tabControl.SelectedIndex = 7;
+            tabControl.SelectedIndex = (int)TabPages.ProgressPage;
             
             try
             {
@@ -752,7 +752,7 @@ namespace Telmetra.Recovery
 
             this.lstSummary.ItemsSource = lbItems;
             ActivePage = WizardPage.RestoreSummay;
-            tabControl.SelectedIndex = 6;
+            tabControl.SelectedIndex = (int)TabPages.RestoreSummay;
         }
 
         private void btnProceed_Click(object sender, RoutedEventArgs e)
