@@ -125,12 +125,12 @@ namespace Telmetra.Recovery
 			// RestoreThreadState.
 			if (m_RestoreEngine.m_RestoreThreadState <= RestoreThreadState.CopyInit)
 			{
-				StringBuilder dsd = new StringBuilder();
+				StringBuilder timeInfo = new StringBuilder();
 				var timeElapsed = DateTime.Now - m_RestoreEngine.m_StartTime;
-				dsd.AppendFormat("\nTime Elapsed: {0}\n", timeElapsed.ToString(@"hh\:mm\:ss"));
-				dsd.Append("Expected Time Left: Estimating ...");
+				timeInfo.AppendFormat("\nTime Elapsed: {0}\n", timeElapsed.ToString(@"hh\:mm\:ss"));
+				timeInfo.Append("Expected Time Left: Estimating ...");
 
-				lbDiags1.Text = dsd.ToString();
+				lbDiags1.Text = timeInfo.ToString();
 				UpdateDiags(null);
 
 				return;
@@ -142,12 +142,12 @@ namespace Telmetra.Recovery
 			}
 			else if (m_RestoreEngine.m_RestoreThreadState < RestoreThreadState.Completed)
 			{
-				StringBuilder dsd = new StringBuilder();
+				StringBuilder timeInfo = new StringBuilder();
 				var timeElapsed = DateTime.Now - m_RestoreEngine.m_StartTime;
-				dsd.AppendFormat("\nTime Elapsed: {0}\n", timeElapsed.ToString(@"hh\:mm\:ss"));
-				dsd.Append("Expected Time Left: Few moments");
+				timeInfo.AppendFormat("\nTime Elapsed: {0}\n", timeElapsed.ToString(@"hh\:mm\:ss"));
+				timeInfo.Append("Expected Time Left: Few moments");
 
-				lbDiags1.Text = dsd.ToString();
+				lbDiags1.Text = timeInfo.ToString();
 				Diags p = m_RestoreEngine.GetDiags();
 				UpdateDiags(p);
 				return;
@@ -156,12 +156,12 @@ namespace Telmetra.Recovery
 			// Finished
 			else
 			{
-				StringBuilder dsd = new StringBuilder();
+				StringBuilder timeInfo = new StringBuilder();
 				var timeElapsed = DateTime.Now - m_RestoreEngine.m_StartTime;
-				dsd.AppendFormat("\nTime Elapsed: {0}\n", timeElapsed.ToString(@"hh\:mm\:ss"));
-				dsd.Append("Expected Time Left: Finished");
+				timeInfo.AppendFormat("\nTime Elapsed: {0}\n", timeElapsed.ToString(@"hh\:mm\:ss"));
+				timeInfo.Append("Expected Time Left: Finished");
 
-				lbDiags1.Text = dsd.ToString();
+				lbDiags1.Text = timeInfo.ToString();
 				lbDiags3.Text = "";
 
 				this._timer.Stop();

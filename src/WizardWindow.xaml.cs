@@ -318,19 +318,19 @@ namespace Telmetra.Recovery
             // back to it through Parent.
             foreach (Disk d in SnapshotRecord.Disks)
             {
-                var lstVM_d = new TreeViewModel();               
-                lstVM_d.disk = d;
-                lstVM_d.Tag = d;
-                parent.Add(lstVM_d);
+                var diskNode = new TreeViewModel();               
+                diskNode.disk = d;
+                diskNode.Tag = d;
+                parent.Add(diskNode);
 
                 
                 foreach (Volume v in d.Volumes)
                 {
-                    var lstVM_v = new TreeViewModel();
-                    lstVM_v.Parent = lstVM_d;
-                    lstVM_v.volume = v;
-                    lstVM_v.Tag = v;
-                    lstVM_d.Children.Add(lstVM_v);
+                    var volNode = new TreeViewModel();
+                    volNode.Parent = diskNode;
+                    volNode.volume = v;
+                    volNode.Tag = v;
+                    diskNode.Children.Add(volNode);
                 }
             }
 
@@ -730,10 +730,10 @@ namespace Telmetra.Recovery
                 {
                     lbItems.Add(string.Format("{0} {1} {2}", d.Model, d.DeviceBusType, d.FormatedSize));
                     // A PartitionStyle of 0 is reported as MBR, and any other value as GPT.
-                    string mask = string.Format("Hard Disk {0} will be erased and partitioned using {1} partition scheme", d.DiskNumber, SnapshotDisks[t].disk.PartitionStyle == 0 ? "MBR" : "GPT");
+                    string eraseNotice = string.Format("Hard Disk {0} will be erased and partitioned using {1} partition scheme", d.DiskNumber, SnapshotDisks[t].disk.PartitionStyle == 0 ? "MBR" : "GPT");
                     totalAvailable += d.Size;
                     t++;
-                    lbItems.Add(mask);
+                    lbItems.Add(eraseNotice);
                 }
             }
 
