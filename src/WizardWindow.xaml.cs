@@ -704,7 +704,7 @@ namespace Telmetra.Recovery
 
 
             lbItems.Add("");        //space
-            // The heading is singular or plural depending on how many disks are fully checked.
+            // The heading is singular or plural depending on how many disks are selected.
             if (selectedDisk == 1) lbItems.Add("Selected disk from recovery point:");
             else                    lbItems.Add("Selected disks from recovery point:");
             foreach (TreeViewModel d in AppConfig.SnapshotDisks)
